@@ -20,7 +20,7 @@ TELECHARGEMENT = "/studio/telechargement/Syrilio.exe"
 def pointer_ici():
     if not os.path.exists(CERT):
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                        "-subj", "/CN=portal.example", "-addext", "subjectAltName=DNS:portal.example",
+                        "-subj", "/CN=portal.example/OU=" + uuid.uuid4().hex, "-addext", "subjectAltName=DNS:portal.example",
                         "-keyout", CLE, "-out", CERT], check=True, capture_output=True)
     pem = open(CERT).read()
     if not os.path.exists(CONFIANCE) or open(CONFIANCE).read() != pem:
