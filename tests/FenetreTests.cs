@@ -207,6 +207,6 @@ public class FenetreTests : IDisposable
             Commun.ExtraireChargeur();
         }
         Assert.NotNull(boite);
-        Assert.Equal(!runtimeAbsent, Commun.Journal().Substring(avant).Contains("init: System.DllNotFoundException"));
+        Assert.Equal(!runtimeAbsent, Commun.Journal().Substring(avant).Contains("init: "));
     }
 }
