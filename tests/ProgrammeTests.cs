@@ -11,6 +11,8 @@ namespace Syrilio.Tests;
 /// <summary>Program et Updater : Syrilio.exe lancé comme son utilisateur le lance.</summary>
 public class ProgrammeTests
 {
+    /// <summary>Début d'une ligne du journal : « yyyy-MM-dd HH:mm:ss  ».</summary>
+    private const string Horodatage = @"\d{4}-\d\d-\d\d \d\d:\d\d:\d\d  ";
     private static readonly string Publiee = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "v1.0.1", "Syrilio.exe");
 
     [Fact]
@@ -31,7 +33,7 @@ public class ProgrammeTests
         }
         Assert.True(Directory.Exists(Path.Combine(essai.AppDir, "profil")));
         Assert.Equal(new[] { essai.Exe }, Directory.GetFiles(essai.App));
-        Assert.Matches(@"^(\d{4}-\d\d-\d\d \d\d:\d\d:\d\d  maj : .*\n)+$", Commun.Journal(essai.AppDir));
+        Assert.Matches("^(" + Horodatage + @"maj : .*\n)+$", Commun.Journal(essai.AppDir));
     }
 
     [Fact]
@@ -83,7 +85,7 @@ public class ProgrammeTests
     {
         var avant = Commun.Journal().Length;
         Assert.False(Updater.TryUpdate());
-        Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d  maj : ", Commun.Journal().Substring(avant));
+        Assert.Matches("^" + Horodatage + "maj : ", Commun.Journal().Substring(avant));
     }
 
     [Theory]
@@ -118,6 +120,6 @@ public class ProgrammeTests
         Commun.Attendre(() => Commun.Journal().Contains("UI: System.InvalidOperationException: essai UI"));
         fenetre.BeginInvoke(new Action(fenetre.Close));
         Assert.True(fil.Join(10000));
-        Assert.Matches(@"\n\d{4}-\d\d-\d\d \d\d:\d\d:\d\d  UI: ", "\n" + Commun.Journal().Substring(avant));
+        Assert.Matches("\n" + Horodatage + "UI: ", "\n" + Commun.Journal().Substring(avant));
     }
 }
