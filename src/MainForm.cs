@@ -212,7 +212,7 @@ public class MainForm : Form
         cw.NavigationStarting += (s, e) =>
         {
             // data: and about: addresses load in place. Every other outside address is cancelled
-            // here and opened in the system browser.
+            // here and handed to OpenExternal, which opens only http and https.
             if (!IsOurs(e.Uri) && !e.Uri.StartsWith("data:") && !e.Uri.StartsWith("about:"))
             { e.Cancel = true; OpenExternal(e.Uri); }
         };
@@ -273,10 +273,12 @@ public class MainForm : Form
     }
 
     /// <summary>
-    /// The shell opens the address with the user's default handler. Errors are ignored.
+    /// The shell opens http and https addresses with the user's default handler; any other scheme
+    /// is dropped. Errors are ignored.
     /// </summary>
     private static void OpenExternal(string url)
     {
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var u) || (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps)) return;
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -152,6 +153,26 @@ public class FenetreTests : IDisposable
     {
         Ouvrir();
         Assert.Equal(traitee, Page.OpenWindowFromPage(adresse));
+    }
+
+    /// <summary>Sous Mono, l'ouverture par le shell d'une adresse « essai:x » lance le programme de ce nom trouvé dans le PATH.</summary>
+    [Fact]
+    public void Adresse_ni_http_ni_https_jamais_lancee()
+    {
+        var dossier = Commun.Dossier();
+        var temoin = Path.Combine(dossier, "lance");
+        File.WriteAllText(Path.Combine(dossier, "essai:x"), "#!/bin/sh\ntouch " + temoin + "\n");
+        Process.Start("chmod", "+x " + Path.Combine(dossier, "essai:x")).WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", dossier + ":" + path);
+        try
+        {
+            Ouvrir();
+            Assert.True(Page.OpenWindowFromPage("essai:x"));
+            System.Threading.Thread.Sleep(1000);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.False(File.Exists(temoin));
     }
 
     [Theory]
