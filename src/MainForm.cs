@@ -60,16 +60,16 @@ public class MainForm : Form
         Text = WindowTitle;
         // Icône de la fenêtre ET de la barre des tâches : celle de l'exécutable
         // (intégrée à la compilation).
-        Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
-        BackColor = System.Drawing.Color.FromArgb(0xF4, 0xF3, 0xEF);
-        MinimumSize = new System.Drawing.Size(900, 620);
+        Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+        BackColor = Color.FromArgb(0xF4, 0xF3, 0xEF);
+        MinimumSize = new Size(900, 620);
         // Manual placement keeps the Bounds set in LoadSettings instead of letting Windows choose
         // a position.
         StartPosition = FormStartPosition.Manual;
         LoadSettings();
         device = LoadDevice(false);
         web.Dock = DockStyle.Fill;
-        web.DefaultBackgroundColor = System.Drawing.Color.FromArgb(0xF4, 0xF3, 0xEF);
+        web.DefaultBackgroundColor = Color.FromArgb(0xF4, 0xF3, 0xEF);
         Controls.Add(web);
 
         // Makes exactly one retry per failure. CoreWebView2 is still null if initialisation

@@ -44,13 +44,13 @@ internal static class Program
         bool premiere;
         // The process owns the mutex from creation until Main returns, so after an update the old
         // process releases it only on exit.
-        using var instance = new System.Threading.Mutex(true, "Syrilio.Instance", out premiere);
+        using var instance = new Mutex(true, "Syrilio.Instance", out premiere);
         if (!premiere && Array.IndexOf(args, "--apres-maj") >= 0)
         {
             // Waits up to 20 seconds. An abandoned mutex means the previous owner exited without
             // releasing it, and this thread now owns it, so it counts as acquired.
             try { premiere = instance.WaitOne(20000); }
-            catch (System.Threading.AbandonedMutexException) { premiere = true; }
+            catch (AbandonedMutexException) { premiere = true; }
         }
         if (!premiere)
         {

@@ -39,7 +39,7 @@ internal static class Updater
             using (var wc = new System.Net.WebClient())
             {
                 wc.Headers[System.Net.HttpRequestHeader.UserAgent] = "Syrilio/" + Current();
-                wc.Encoding = System.Text.Encoding.UTF8;
+                wc.Encoding = Encoding.UTF8;
                 info = new System.Web.Script.Serialization.JavaScriptSerializer()
                     .Deserialize<Dictionary<string, object>>(wc.DownloadString(VersionUrl));
             }
