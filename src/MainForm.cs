@@ -10,6 +10,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -127,7 +128,7 @@ public class MainForm : Form
         var r = new Rectangle(x, y, w, h);
         // If the saved rectangle touches no screen, for example after a monitor is unplugged, the
         // window keeps its saved size but moves 20 px inside the primary working area.
-        var surUnEcran = System.Linq.Enumerable.Any(Screen.AllScreens, sc => sc.WorkingArea.IntersectsWith(r));
+        var surUnEcran = Screen.AllScreens.Any(sc => sc.WorkingArea.IntersectsWith(r));
         if (!surUnEcran)
             r = new Rectangle(ecran.Left + 20, ecran.Top + 20, w, h);
         Bounds = r;
