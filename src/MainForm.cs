@@ -7,6 +7,7 @@
  * can post a message to reset the device id.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -44,7 +45,7 @@ public class MainForm : Form
     /// Filled by LoadSettings in the constructor. Get and GetInt read it without a null check, so
     /// nothing may use them before that.
     /// </summary>
-    private System.Collections.Generic.Dictionary<string, object> settings;
+    private Dictionary<string, object> settings;
 
     private string SettingsPath => Path.Combine(Program.AppDir, "reglages.json");
     private string DevicePath => Path.Combine(Program.AppDir, "appareil.txt");
@@ -115,8 +116,8 @@ public class MainForm : Form
     {
         // A missing file or bad JSON leaves an empty dictionary, so every value falls back to its
         // default.
-        try { settings = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(SettingsPath)); }
-        catch { settings = new System.Collections.Generic.Dictionary<string, object>(); }
+        try { settings = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(SettingsPath)); }
+        catch { settings = new Dictionary<string, object>(); }
 
         // Default size is at most 1400x900 and 40 px smaller than the primary working area,
         // centred on it. Example: a 1920x1040 area at 0,0 gives w=1400, h=900, x=260, y=70.
@@ -241,7 +242,7 @@ public class MainForm : Form
         // the catch and is only logged.
         try
         {
-            var m = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(e.TryGetWebMessageAsString());
+            var m = json.Deserialize<Dictionary<string, object>>(e.TryGetWebMessageAsString());
             object t;
             if (m != null && m.TryGetValue("type", out t) && (t as string) == "reset")
             {
